@@ -38,14 +38,10 @@ namespace ModernAppService.Loopback
                 }
                  Uri tcpBaseAddress = new Uri(MainServiceAddress);
                 _serviceHost = new ServiceHost(typeof(ServiceHosting), tcpBaseAddress);
-                ServiceMetadataBehavior smb = _serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>() ?? new ServiceMetadataBehavior();
-                smb.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-                _serviceHost.Description.Behaviors.Add(smb);
-
-                _serviceHost.AddServiceEndpoint(
-                ServiceMetadataBehavior.MexContractName,
-                MetadataExchangeBindings.CreateMexTcpBinding(),
-                "mex");
+                if (Type.GetType("Mono.Runtime") == null)
+                {
+                    AddMetadataExchange();
+                }
 
                 NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
                 binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
@@ -79,6 +75,21 @@ namespace ModernAppService.Loopback
 
             }
             Log.WriteLine("MainService - StartService - Out");
+        }
+
+        // Mono's WCF has no MetadataExporter.PolicyVersion (MissingMethodException as soon as the method
+        // holding it is compiled) and can't open a mex endpoint on the service's own port, so these lines
+        // stay apart from StartService and run on .NET Framework only.
+        private void AddMetadataExchange()
+        {
+            ServiceMetadataBehavior smb = _serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>() ?? new ServiceMetadataBehavior();
+            smb.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
+            _serviceHost.Description.Behaviors.Add(smb);
+
+            _serviceHost.AddServiceEndpoint(
+            ServiceMetadataBehavior.MexContractName,
+            MetadataExchangeBindings.CreateMexTcpBinding(),
+            "mex");
         }
 
         private void _serviceHost_Closed(object sender, EventArgs e)

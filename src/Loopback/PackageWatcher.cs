@@ -174,7 +174,7 @@ namespace ModernAppService.Loopback
                             }
 
                             Log.WriteLine("PackageWatcher - createWatcher - path = " + _localPath);
-                            watcher.Path = _localPath;
+                            watcher.Path = _localPath.Replace('\\', Path.DirectorySeparatorChar);
                         }
                         catch(Exception ex)
                         {

@@ -4,9 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Numerics;
 using System.Security.Cryptography;
-using Windows.Storage;
-using Windows.ApplicationModel.Core;
-using Windows.UI.Core;
 using Windows.ApplicationModel;
 
 namespace ModernAppService.Loopback

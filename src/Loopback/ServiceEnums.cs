@@ -1,0 +1,20 @@
+namespace ModernAppService.Loopback
+{
+    public enum ServiceResultType
+    {
+        Success,
+        Failed
+    }
+
+    public enum ServiceStatus
+    {
+        Stop,
+        Run
+    }
+
+    public enum ServiceRunType
+    {
+        Manual,
+        AutoRun
+    }
+}
