@@ -13,6 +13,9 @@ namespace ModernAppService
             Console.WriteLine("Press Enter to stop.");
             Console.ReadLine();
             mainService.StopService();
+            // Mono 6.8 at times hangs once Main returns, in its wait for the other threads at shutdown
+            // (about one stop in twelve here); Exit ends the process without that wait.
+            Environment.Exit(0);
         }
     }
 }
