@@ -135,6 +135,20 @@ namespace ModernAppService.Tests
         }
 
         [Fact]
+        public void AtStart_AnUnreadableXml_IsDropped()
+        {
+            using (var service = new ServiceProcess())
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(service.XmlFile));
+                File.WriteAllText(service.XmlFile, "<ArrayOfChildServiceInfo><ChildServiceInfo>");
+                service.Start();
+
+                Assert.Contains("DataManager - Load - Exception", service.Log);
+                Assert.False(File.Exists(service.XmlFile));
+            }
+        }
+
+        [Fact]
         public void Enter_StopsTheWatcherAndClosesTheHost()
         {
             using (var service = new ServiceProcess())
