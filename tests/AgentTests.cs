@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.ServiceModel;
 using ModernAppService.Loopback;
 using Xunit;
@@ -72,6 +73,16 @@ namespace ModernAppService.Tests
             Assert.Equal("The service file is exist.", result.ErrorMessage);
 
             Assert.Equal(ServiceResultType.Failed, agent.Client.SendServiceFile("..", 1, file).ResultType);
+        }
+
+        [Fact]
+        public void TheAgent_ListensOnTheLoopbackAddress_NotOnEveryAddressOfTheMachine()
+        {
+            // 127.0.0.2 stands for any other address of this machine.
+            using (var other = new TcpClient())
+            {
+                Assert.Throws<SocketException>(() => other.Connect("127.0.0.2", 9080));
+            }
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace ModernAppService.Loopback
 {
     public class MainService
     {
-        private string MainServiceAddress = "net.tcp://localhost:9080/ServiceHosting";
+        private string MainServiceAddress = "net.tcp://127.0.0.1:9080/ServiceHosting";
         private static ServiceHost _serviceHost = null;
         public bool IsStarted = false;
         public static bool IsService()
@@ -34,7 +34,7 @@ namespace ModernAppService.Loopback
 
                 if (IsService())
                 {
-                    MainServiceAddress = "net.tcp://localhost:9081/ServiceHosting";
+                    MainServiceAddress = "net.tcp://127.0.0.1:9081/ServiceHosting";
                 }
                  Uri tcpBaseAddress = new Uri(MainServiceAddress);
                 _serviceHost = new ServiceHost(typeof(ServiceHosting), tcpBaseAddress);

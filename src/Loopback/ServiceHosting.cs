@@ -15,7 +15,7 @@ namespace ModernAppService.Loopback
 {
     public class ServiceHosting : IServiceHosting
     {
-        private string AddressPrefix = "net.tcp://localhost:9080/";
+        private string AddressPrefix = "net.tcp://127.0.0.1:9080/";
         private const string CustomExtension = ".sec";
         private const string DllExtension = ".dll";
 
@@ -100,7 +100,7 @@ namespace ModernAppService.Loopback
                 if (MainService.IsService())
                 {
                     // To Support LoopbackService AppContainer Agent
-                    AddressPrefix = "net.tcp://localhost:9081/";
+                    AddressPrefix = "net.tcp://127.0.0.1:9081/";
                 }
 
                 if (IsServiceStarted(serviceName) && service != null)
