@@ -73,6 +73,10 @@ namespace ModernAppService.Tests
             Assert.Equal("The service file is exist.", result.ErrorMessage);
 
             Assert.Equal(ServiceResultType.Failed, agent.Client.SendServiceFile("..", 1, file).ResultType);
+
+            // A file where the service's folder must go: nothing can be saved, and that is no success.
+            File.WriteAllText(Path.Combine(agent.DataFolder, "LoopBackService", "Blocked"), "");
+            Assert.Equal(ServiceResultType.Failed, agent.Client.SendServiceFile("Blocked", 1, file).ResultType);
         }
 
         [Fact]

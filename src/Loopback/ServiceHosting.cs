@@ -410,6 +410,7 @@ namespace ModernAppService.Loopback
             catch (Exception ex)
             {
                 Log.WriteLine("SaveFile Exception = " + ex.Message);
+                throw;
             }
         }
 
