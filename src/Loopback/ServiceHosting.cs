@@ -313,7 +313,14 @@ namespace ModernAppService.Loopback
 
                 if (service.Host != null && service.Status == ServiceStatus.Run)
                 {
-                    service.Host.Close();
+                    try
+                    {
+                        service.Host.Close();
+                    }
+                    catch (Exception)
+                    {
+                        service.Host.Abort();
+                    }
                     service.Status = ServiceStatus.Stop;
                     service.ChildServiceInstance = null;
                     Log.WriteLine("StopService - " + serviceName + " Hosting stop");
