@@ -186,18 +186,28 @@ namespace ModernAppService.Loopback
                     MethodInfo methodInfo = type.GetMethod("StartService");
                     if(methodInfo != null)
                     {
-                        if(service.ChildServiceInstance == null)
-                            service.ChildServiceInstance = Activator.CreateInstance(type);
+                        try
+                        {
+                            if(service.ChildServiceInstance == null)
+                                service.ChildServiceInstance = Activator.CreateInstance(type);
 
-                        if (service.ChildServiceInstance != null)
+                            if (service.ChildServiceInstance != null)
+                            {
+                                Log.WriteLine("StartService - Invoke StartService Try - " + serviceName);
+                                methodInfo.Invoke(service.ChildServiceInstance, null);
+                                Log.WriteLine("StartService - Invoke StartService Done - " + serviceName);
+                            }                        
+                            else
+                            {
+                                Log.WriteLine("StartService - instance is NULL");
+                            }
+                        }
+                        catch (Exception)
                         {
-                            Log.WriteLine("StartService - Invoke StartService Try - " + serviceName);
-                            methodInfo.Invoke(service.ChildServiceInstance, null);
-                            Log.WriteLine("StartService - Invoke StartService Done - " + serviceName);
-                        }                        
-                        else
-                        {
-                            Log.WriteLine("StartService - instance is NULL");
+                            // The child did not start: its host is closed, so that a later start can open it again.
+                            selfHost.Abort();
+                            service.Status = ServiceStatus.Stop;
+                            throw;
                         }
                     }
                     else
