@@ -67,6 +67,7 @@ namespace ModernAppService.Loopback
             {
                 Log.WriteLine("PackageWatcher - " + "Stop");
                 watcher.Dispose();
+                IsStarted = false;
             }
             else
             {
@@ -207,6 +208,10 @@ namespace ModernAppService.Loopback
                 catch(Exception ex)
                 {
                     IsStarted = false;
+                    if (watcher != null)
+                    {
+                        watcher.Dispose();
+                    }
                     Log.WriteLine("PackageWatcher createWatcher - ex = " + ex.Message);
                     if(ex.InnerException != null)
                     {
