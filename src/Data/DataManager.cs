@@ -88,6 +88,7 @@ namespace ModernAppService.Data
             catch(Exception ex)
             {                                
                 Log.WriteLine("Datamanager - ex = " + ex.Message);
+                ChildServices = new List<ChildServiceInfo>();
             }
         }
 
@@ -130,9 +131,15 @@ namespace ModernAppService.Data
             XmlSerializer ser =
                 new XmlSerializer(typeof(List<ChildServiceInfo>), root);
             StreamWriter writer = new StreamWriter(_filePath);
-            ser.Serialize(writer, services);
-            writer.Flush();
-            writer.Close();
+            try
+            {
+                ser.Serialize(writer, services);
+                writer.Flush();
+            }
+            finally
+            {
+                writer.Close();
+            }
         }
 
         public void InsertOrUpdate(ChildServiceInfo childService)

@@ -62,48 +62,54 @@ namespace ModernAppService.Loopback
             // 공개키를 구하기위한 rsa.
             RSAParameters _publicKey = rsa.ExportParameters(false);
 
-            // 원본파일 끝까지 계속 Loop.
-            while (fsSrc.Length > fsSrc.Position)
+            try
             {
-                int iEncByteArrLen = 0;
-                // 암호화 Block의 길이를 구하기 위해 파일의 맨 첫 4바이트에
-                byte[] bArrEncLen = new byte[4];
-                // 그 값은  Integer형의 4바이트 이므로 bArrEncLen의
-                fsSrc.Read(bArrEncLen, 0, 4);
-                // 배열 크기로 4바이트 읽고
-                iEncByteArrLen = BitConverter.ToInt32(bArrEncLen, 0);
-                // int 형태로 변환 한다.
-                // 읽어낸 암호화 Block의 길이 만큼 배열을 만들어서
-                byte[] bInput = new byte[iEncByteArrLen];
-                // 해당 배열에 Block의 내용을 전부 Read 한다.
-                fsSrc.Read(bInput, 0, iEncByteArrLen);
-                // 암호화 된 file 내용을 공개키로 복호화 하기 위해!
-                BigInteger biMessage = new BigInteger(bInput);
-                BigInteger biOperationTarget = GetBig(_publicKey.Exponent);
-                BigInteger biOperationMod = GetBig(_publicKey.Modulus);
-                BigInteger bs = BigInteger.ModPow(biMessage, biOperationTarget, biOperationMod);
-                // 안드로이드 상에서 암호화 된 파일을 C# 으로 복호화 할 때
-                // useEncrypt = true 였을 때와
-                // useEncrypt = false 였을 때 버퍼의 쉬프팅에 문제가 있어
-                // false 값으로 인코딩 한 암호문(보안상 true 사용)을
-                // C# 상에서 RSAParameters로 복호화 할 때는, 
-                // 0 을 패딩으로 넣어 버퍼의 쉬프팅을 맞춰주는 조작이
-                // 필요하다. 로직상 의미는 없고 단지 복호화 할 때
-                // 버퍼에 쓰레기 값이 들어가 문제가 발생하는 것을 조작해주는
-                // 역할이다.
-                // (원인을 찾지 못해 이런 방식으로 조작하였음)
-                byte[] Original = bs.ToByteArray();
-                byte[] Unsigned = new byte[Original.Length - 1];
-                Array.Copy(Original, Unsigned, Unsigned.Length);
-                Unsigned = RemovePadding(Unsigned);
-                // 마찬가지로 안드로이드에서 useEncrypt=false 일 때
-                // 거꾸로 복호화 해주어야 하는 조작이 필요하다.
-                Array.Reverse(Unsigned);
-                // 복호화 된 버퍼를 파일에 Write.
-                fs.Write(Unsigned, 0, Unsigned.Length);
+                // 원본파일 끝까지 계속 Loop.
+                while (fsSrc.Length > fsSrc.Position)
+                {
+                    int iEncByteArrLen = 0;
+                    // 암호화 Block의 길이를 구하기 위해 파일의 맨 첫 4바이트에
+                    byte[] bArrEncLen = new byte[4];
+                    // 그 값은  Integer형의 4바이트 이므로 bArrEncLen의
+                    fsSrc.Read(bArrEncLen, 0, 4);
+                    // 배열 크기로 4바이트 읽고
+                    iEncByteArrLen = BitConverter.ToInt32(bArrEncLen, 0);
+                    // int 형태로 변환 한다.
+                    // 읽어낸 암호화 Block의 길이 만큼 배열을 만들어서
+                    byte[] bInput = new byte[iEncByteArrLen];
+                    // 해당 배열에 Block의 내용을 전부 Read 한다.
+                    fsSrc.Read(bInput, 0, iEncByteArrLen);
+                    // 암호화 된 file 내용을 공개키로 복호화 하기 위해!
+                    BigInteger biMessage = new BigInteger(bInput);
+                    BigInteger biOperationTarget = GetBig(_publicKey.Exponent);
+                    BigInteger biOperationMod = GetBig(_publicKey.Modulus);
+                    BigInteger bs = BigInteger.ModPow(biMessage, biOperationTarget, biOperationMod);
+                    // 안드로이드 상에서 암호화 된 파일을 C# 으로 복호화 할 때
+                    // useEncrypt = true 였을 때와
+                    // useEncrypt = false 였을 때 버퍼의 쉬프팅에 문제가 있어
+                    // false 값으로 인코딩 한 암호문(보안상 true 사용)을
+                    // C# 상에서 RSAParameters로 복호화 할 때는, 
+                    // 0 을 패딩으로 넣어 버퍼의 쉬프팅을 맞춰주는 조작이
+                    // 필요하다. 로직상 의미는 없고 단지 복호화 할 때
+                    // 버퍼에 쓰레기 값이 들어가 문제가 발생하는 것을 조작해주는
+                    // 역할이다.
+                    // (원인을 찾지 못해 이런 방식으로 조작하였음)
+                    byte[] Original = bs.ToByteArray();
+                    byte[] Unsigned = new byte[Original.Length - 1];
+                    Array.Copy(Original, Unsigned, Unsigned.Length);
+                    Unsigned = RemovePadding(Unsigned);
+                    // 마찬가지로 안드로이드에서 useEncrypt=false 일 때
+                    // 거꾸로 복호화 해주어야 하는 조작이 필요하다.
+                    Array.Reverse(Unsigned);
+                    // 복호화 된 버퍼를 파일에 Write.
+                    fs.Write(Unsigned, 0, Unsigned.Length);
+                }
             }
-            fsSrc.Close();
-            fs.Close();
+            finally
+            {
+                fsSrc.Close();
+                fs.Close();
+            }
             Log.WriteLine("Save client dll file : " + strDesFileName);
         }
        
@@ -122,47 +128,53 @@ namespace ModernAppService.Loopback
             // 공개키를 구하기위한 rsa.
             RSAParameters _publicKey = rsa.ExportParameters(false);
 
-            // 원본파일 끝까지 계속 Loop.
-            while (fsSrc.Length > fsSrc.Position)
+            try
             {
-                int iEncByteArrLen = 0;
-                // 암호화 Block의 길이를 구하기 위해 파일의 맨 첫 4바이트에
-                byte[] bArrEncLen = new byte[4];
-                // 그 값은  Integer형의 4바이트 이므로 bArrEncLen의
-                fsSrc.Read(bArrEncLen, 0, 4);
-                // 배열 크기로 4바이트 읽고
-                iEncByteArrLen = BitConverter.ToInt32(bArrEncLen, 0);
-                // int 형태로 변환 한다.
-                // 읽어낸 암호화 Block의 길이 만큼 배열을 만들어서
-                byte[] bInput = new byte[iEncByteArrLen];
-                // 해당 배열에 Block의 내용을 전부 Read 한다.
-                fsSrc.Read(bInput, 0, iEncByteArrLen);
-                // 암호화 된 file 내용을 공개키로 복호화 하기 위해!
-                BigInteger biMessage = new BigInteger(bInput);
-                BigInteger biOperationTarget = GetBig(_publicKey.Exponent);
-                BigInteger biOperationMod = GetBig(_publicKey.Modulus);
-                BigInteger bs = BigInteger.ModPow(biMessage, biOperationTarget, biOperationMod);
-                // 안드로이드 상에서 암호화 된 파일을 C# 으로 복호화 할 때
-                // useEncrypt = true 였을 때와
-                // useEncrypt = false 였을 때 버퍼의 쉬프팅에 문제가 있어
-                // false 값으로 인코딩 한 암호문(보안상 true 사용)을
-                // C# 상에서 RSAParameters로 복호화 할 때는, 
-                // 0 을 패딩으로 넣어 버퍼의 쉬프팅을 맞춰주는 조작이
-                // 필요하다. 로직상 의미는 없고 단지 복호화 할 때
-                // 버퍼에 쓰레기 값이 들어가 문제가 발생하는 것을 조작해주는
-                // 역할이다.
-                // (원인을 찾지 못해 이런 방식으로 조작하였음)
-                byte[] Original = bs.ToByteArray();
-                byte[] Unsigned = new byte[Original.Length - 1];
-                Array.Copy(Original, Unsigned, Unsigned.Length);
-                Unsigned = RemovePadding(Unsigned);
-                // 마찬가지로 안드로이드에서 useEncrypt=false 일 때
-                // 거꾸로 복호화 해주어야 하는 조작이 필요하다.
-                Array.Reverse(Unsigned);
-                // 복호화 된 버퍼를 메모리에 Write.
-                ms.Write(Unsigned, 0, Unsigned.Length);
+                // 원본파일 끝까지 계속 Loop.
+                while (fsSrc.Length > fsSrc.Position)
+                {
+                    int iEncByteArrLen = 0;
+                    // 암호화 Block의 길이를 구하기 위해 파일의 맨 첫 4바이트에
+                    byte[] bArrEncLen = new byte[4];
+                    // 그 값은  Integer형의 4바이트 이므로 bArrEncLen의
+                    fsSrc.Read(bArrEncLen, 0, 4);
+                    // 배열 크기로 4바이트 읽고
+                    iEncByteArrLen = BitConverter.ToInt32(bArrEncLen, 0);
+                    // int 형태로 변환 한다.
+                    // 읽어낸 암호화 Block의 길이 만큼 배열을 만들어서
+                    byte[] bInput = new byte[iEncByteArrLen];
+                    // 해당 배열에 Block의 내용을 전부 Read 한다.
+                    fsSrc.Read(bInput, 0, iEncByteArrLen);
+                    // 암호화 된 file 내용을 공개키로 복호화 하기 위해!
+                    BigInteger biMessage = new BigInteger(bInput);
+                    BigInteger biOperationTarget = GetBig(_publicKey.Exponent);
+                    BigInteger biOperationMod = GetBig(_publicKey.Modulus);
+                    BigInteger bs = BigInteger.ModPow(biMessage, biOperationTarget, biOperationMod);
+                    // 안드로이드 상에서 암호화 된 파일을 C# 으로 복호화 할 때
+                    // useEncrypt = true 였을 때와
+                    // useEncrypt = false 였을 때 버퍼의 쉬프팅에 문제가 있어
+                    // false 값으로 인코딩 한 암호문(보안상 true 사용)을
+                    // C# 상에서 RSAParameters로 복호화 할 때는, 
+                    // 0 을 패딩으로 넣어 버퍼의 쉬프팅을 맞춰주는 조작이
+                    // 필요하다. 로직상 의미는 없고 단지 복호화 할 때
+                    // 버퍼에 쓰레기 값이 들어가 문제가 발생하는 것을 조작해주는
+                    // 역할이다.
+                    // (원인을 찾지 못해 이런 방식으로 조작하였음)
+                    byte[] Original = bs.ToByteArray();
+                    byte[] Unsigned = new byte[Original.Length - 1];
+                    Array.Copy(Original, Unsigned, Unsigned.Length);
+                    Unsigned = RemovePadding(Unsigned);
+                    // 마찬가지로 안드로이드에서 useEncrypt=false 일 때
+                    // 거꾸로 복호화 해주어야 하는 조작이 필요하다.
+                    Array.Reverse(Unsigned);
+                    // 복호화 된 버퍼를 메모리에 Write.
+                    ms.Write(Unsigned, 0, Unsigned.Length);
+                }
             }
-            fsSrc.Close();
+            finally
+            {
+                fsSrc.Close();
+            }
             return ms.ToArray();
         }
 
