@@ -165,7 +165,7 @@ namespace ModernAppService.Loopback
 
                     handle0 = GCHandle.Alloc(pdwCntPublicACs, GCHandleType.Pinned);
                     handle1 = GCHandle.Alloc(ppACs, GCHandleType.Pinned);
-                    NetworkIsolationEnumAppContainers(0x00000002, out pdwCntPublicACs, out ppACs);
+                    NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_MAX, out pdwCntPublicACs, out ppACs);
                     ptrBase = ppACs;
                     structSize = (int)Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
 
@@ -257,11 +257,11 @@ namespace ModernAppService.Loopback
 
             handle0 = GCHandle.Alloc(pdwCntPublicACs, GCHandleType.Pinned);
             handle1 = GCHandle.Alloc(ppACs, GCHandleType.Pinned);    
-            UInt32 returnValue2 = NetworkIsolationEnumAppContainers(2, out pdwCntPublicACs, out ppACs);
+            UInt32 returnValue2 = NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_MAX, out pdwCntPublicACs, out ppACs);
             Log.WriteLine("EnableLoopback - GetLoopbackApps - Installed app count1 = " + pdwCntPublicACs+", retval = "+ returnValue2);
             if (returnValue2 != 0 || pdwCntPublicACs == 0)
             {
-                returnValue2 = NetworkIsolationEnumAppContainers(1, out pdwCntPublicACs, out ppACs);
+                returnValue2 = NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_FORCE_COMPUTE_BINARIES, out pdwCntPublicACs, out ppACs);
                 Log.WriteLine("EnableLoopback - GetLoopbackApps - Installed app count2 = " + pdwCntPublicACs + ", retval = " + returnValue2);
             }
                 ptrBase = ppACs;

@@ -47,7 +47,7 @@ namespace ModernAppService.Loopback
                 binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
                 binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
                 binding.MaxBufferSize = int.MaxValue;
-                binding.MaxReceivedMessageSize = 0x7fffffff;
+                binding.MaxReceivedMessageSize = int.MaxValue;
                 binding.CloseTimeout = new TimeSpan(0, 30, 0);
                 binding.OpenTimeout = new TimeSpan(0, 30, 0);
                 binding.ReceiveTimeout = new TimeSpan(0, 30, 0);

@@ -161,7 +161,7 @@ namespace ModernAppService.Loopback
                     tcpBinding.MaxBufferSize = int.MaxValue;
 
                     // Set the maximum size of a message that is received.
-                    tcpBinding.MaxReceivedMessageSize = 2147483647;
+                    tcpBinding.MaxReceivedMessageSize = int.MaxValue;
 
                     tcpBinding.CloseTimeout = new TimeSpan(0, 30, 0);
                     tcpBinding.OpenTimeout = new TimeSpan(0, 30, 0);
