@@ -167,7 +167,7 @@ namespace ModernAppService.Loopback
                     handle1 = GCHandle.Alloc(ppACs, GCHandleType.Pinned);
                     NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_MAX, out pdwCntPublicACs, out ppACs);
                     ptrBase = ppACs;
-                    structSize = (int)Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
+                    structSize = Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
 
                     for (UInt32 i = 0; i < pdwCntPublicACs; i++)
                     {
@@ -257,15 +257,15 @@ namespace ModernAppService.Loopback
 
             handle0 = GCHandle.Alloc(pdwCntPublicACs, GCHandleType.Pinned);
             handle1 = GCHandle.Alloc(ppACs, GCHandleType.Pinned);    
-            UInt32 returnValue2 = NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_MAX, out pdwCntPublicACs, out ppACs);
-            Log.WriteLine("EnableLoopback - GetLoopbackApps - Installed app count1 = " + pdwCntPublicACs+", retval = "+ returnValue2);
-            if (returnValue2 != 0 || pdwCntPublicACs == 0)
+            UInt32 returnValue = NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_MAX, out pdwCntPublicACs, out ppACs);
+            Log.WriteLine("EnableLoopback - GetLoopbackApps - Installed app count1 = " + pdwCntPublicACs+", retval = "+ returnValue);
+            if (returnValue != 0 || pdwCntPublicACs == 0)
             {
-                returnValue2 = NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_FORCE_COMPUTE_BINARIES, out pdwCntPublicACs, out ppACs);
-                Log.WriteLine("EnableLoopback - GetLoopbackApps - Installed app count2 = " + pdwCntPublicACs + ", retval = " + returnValue2);
+                returnValue = NetworkIsolationEnumAppContainers((UInt32)NETISO_FLAG.NETISO_FLAG_FORCE_COMPUTE_BINARIES, out pdwCntPublicACs, out ppACs);
+                Log.WriteLine("EnableLoopback - GetLoopbackApps - Installed app count2 = " + pdwCntPublicACs + ", retval = " + returnValue);
             }
                 ptrBase = ppACs;
-            structSize = (int)Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
+            structSize = Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
 
             // 가용할 수 있는 App 리스트..
             for (UInt32 i = 0; i < pdwCntPublicACs; i++)

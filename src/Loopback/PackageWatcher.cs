@@ -250,7 +250,7 @@ namespace ModernAppService.Loopback
         {
             string localAppFolder = null;
             IntPtr pPath;
-            if (SHGetKnownFolderPath(KnownFolder.LocalAppData, (uint)0, IntPtr.Zero, out pPath) == 0)
+            if (SHGetKnownFolderPath(KnownFolder.LocalAppData, 0, IntPtr.Zero, out pPath) == 0)
             {
                 localAppFolder = Marshal.PtrToStringUni(pPath);
                 Marshal.FreeCoTaskMem(pPath);
