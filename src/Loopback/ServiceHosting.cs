@@ -95,7 +95,7 @@ namespace ModernAppService.Loopback
             try
             {
                 ChildServiceInfo service = DataManager.Instance.GetService(serviceName);
-                System.Reflection.Assembly test = null;
+                System.Reflection.Assembly assembly = null;
 
                 if (MainService.IsService())
                 {
@@ -127,18 +127,18 @@ namespace ModernAppService.Loopback
 
                 if (service == null)
                 {
-                    test = System.Reflection.Assembly.Load(RSADecrypt.Instance.GetDecryptData(dllPath));
+                    assembly = System.Reflection.Assembly.Load(RSADecrypt.Instance.GetDecryptData(dllPath));
                 }
                 else if (service.ChildServiceAssembly == null || service.Version != version)
                 {
-                    test = System.Reflection.Assembly.Load(RSADecrypt.Instance.GetDecryptData(dllPath));
+                    assembly = System.Reflection.Assembly.Load(RSADecrypt.Instance.GetDecryptData(dllPath));
                 }
                 else
                 {
-                    test = service.ChildServiceAssembly;
+                    assembly = service.ChildServiceAssembly;
                 }
 
-                Type[] types = test.GetTypes();
+                Type[] types = assembly.GetTypes();
                 Type type = types.FirstOrDefault(x => x.Name.Equals(className));
                 Type intface = types.FirstOrDefault(x => x.Name.Equals(interfaceName));
 
@@ -181,7 +181,7 @@ namespace ModernAppService.Loopback
                     service.Status = ServiceStatus.Run;
                     service.Host = selfHost;
                     service.Version = version;
-                    service.ChildServiceAssembly = test;
+                    service.ChildServiceAssembly = assembly;
 
                     MethodInfo methodInfo = type.GetMethod("StartService");
                     if(methodInfo != null)
@@ -288,8 +288,7 @@ namespace ModernAppService.Loopback
                 try
                 {
                     Log.WriteLine("StopService - serviceName = " + serviceName + ", current DB version = " + service.Version);
-                    System.Reflection.Assembly test = service.ChildServiceAssembly;
-                    Type type = test.GetTypes().FirstOrDefault(x => x.Name.Equals(service.ClassName));
+                    Type type = service.ChildServiceAssembly.GetTypes().FirstOrDefault(x => x.Name.Equals(service.ClassName));
 
                     if (type != null)
                     {
